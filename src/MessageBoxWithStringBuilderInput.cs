@@ -109,6 +109,9 @@ namespace RALNOZA.QTMToolKit
                 try
                 {
                     player.SoundLocation = wavfilename;
+                    // Loaded here so that a missing or unreadable file is caught below rather than
+                    // on the thread that plays the loop.
+                    player.Load();
                     player.PlayLooping();
                 }
                 catch

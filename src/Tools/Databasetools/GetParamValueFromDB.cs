@@ -25,7 +25,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         private string dbname ;
         private string servername ;
         private string testName = "" ;
-        private string serialID;                  
+        private string serialID = "";
         private string paramValue;
         private string unitString;               
                    
@@ -183,9 +183,9 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
                 //Start: Check for input input packaged serial ID and get from debugm message otherwise
                 if (serialID == "")
                 {
-                    // GetCurrentSerialNumber returning true ends the step with failure here, so a
-                    // lookup runs only when that call returns false and fills unitString.
-                    if (SerialNumber.GetCurrentSerialNumber(out unitString) == true)
+                    // The current unit's serial number is looked up; the step fails only when
+                    // the host has none.
+                    if (SerialNumber.GetCurrentSerialNumber(out unitString) == false)
                     {
                         return false;
                     }

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -58,7 +57,7 @@ namespace RALNOZA.QTMToolKit
             switch (DataType)
             {
                 case InputDataTypes.IntType:
-                    if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out intValue))
+                    if (!int.TryParse(text, out intValue))
                     {
                         lblError.Text = "Enter a whole number.";
                         return;
@@ -66,7 +65,7 @@ namespace RALNOZA.QTMToolKit
                     IntData = intValue;
                     break;
                 case InputDataTypes.DoubleType:
-                    if (!double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out doubleValue))
+                    if (!double.TryParse(text, out doubleValue))
                     {
                         lblError.Text = "Enter a number.";
                         return;

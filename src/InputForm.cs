@@ -49,6 +49,36 @@ namespace RALNOZA.QTMToolKit
             Controls.AddRange(new Control[] { lblMessage, txtInput, lblError, btnOK, btnCancel });
         }
 
+        protected override void OnLoad(EventArgs e)
+        {
+            FitLabels();
+            base.OnLoad(e);
+        }
+
+        /// <summary>
+        /// Grows the labels to their whole text and moves the controls below them down.
+        /// </summary>
+        private void FitLabels()
+        {
+            lblMessage.Height = Math.Max(lblMessage.Height, lblMessage.GetPreferredSize(new Size(lblMessage.Width, 0)).Height);
+            txtInput.Top = lblMessage.Bottom + 6;
+            lblError.Top = txtInput.Bottom + 6;
+            lblError.Height = Math.Max(lblError.Height, lblError.GetPreferredSize(new Size(lblError.Width, 0)).Height);
+            btnOK.Top = btnCancel.Top = lblError.Bottom + 6;
+            ClientSize = new Size(ClientSize.Width, btnOK.Bottom + 12);
+        }
+
+        /// <summary>
+        /// Shows why the entry was refused and hands the entry box back to the operator.
+        /// </summary>
+        private void Refuse(string reason)
+        {
+            lblError.Text = reason;
+            FitLabels();
+            txtInput.Focus();
+            txtInput.SelectAll();
+        }
+
         private void btnOK_Click(object sender, EventArgs e)
         {
             string text = txtInput.Text;
@@ -59,7 +89,7 @@ namespace RALNOZA.QTMToolKit
                 case InputDataTypes.IntType:
                     if (!int.TryParse(text, out intValue))
                     {
-                        lblError.Text = "Enter a whole number.";
+                        Refuse("Enter a whole number.");
                         return;
                     }
                     IntData = intValue;
@@ -67,7 +97,7 @@ namespace RALNOZA.QTMToolKit
                 case InputDataTypes.DoubleType:
                     if (!double.TryParse(text, out doubleValue))
                     {
-                        lblError.Text = "Enter a number.";
+                        Refuse("Enter a number.");
                         return;
                     }
                     DoubleData = doubleValue;
@@ -75,7 +105,7 @@ namespace RALNOZA.QTMToolKit
                 default:
                     if (!string.IsNullOrEmpty(RegularExpression) && !Regex.IsMatch(text, RegularExpression, RegexOption))
                     {
-                        lblError.Text = "The entry does not match " + RegularExpression;
+                        Refuse("The entry does not match " + RegularExpression);
                         return;
                     }
                     break;

@@ -31,6 +31,7 @@ namespace RALNOZA.QTMToolKit
             btnCancel = new Button { Location = new Point(120, 262), AutoSize = true, Anchor = AnchorStyles.Left | AnchorStyles.Bottom };
             btnOK.Click += button_Click;
             btnCancel.Click += button_Click;
+            btnOK.SizeChanged += btnOK_SizeChanged;
 
             ClientSize = new Size(744, 300);
             StartPosition = FormStartPosition.CenterScreen;
@@ -96,6 +97,14 @@ namespace RALNOZA.QTMToolKit
         public string Comments
         {
             get { return cmbComments.Text; }
+        }
+
+        /// <summary>
+        /// Keeps Cancel beside OK whatever the length of OK's label.
+        /// </summary>
+        private void btnOK_SizeChanged(object sender, EventArgs e)
+        {
+            btnCancel.Left = btnOK.Right + 8;
         }
 
         private void button_Click(object sender, EventArgs e)

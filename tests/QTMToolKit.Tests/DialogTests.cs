@@ -92,20 +92,28 @@ public class DialogTests
     [Fact]
     public void InputDialogChecksTheRegularExpression()
     {
-        QTMDialogs dialogs = new QTMDialogs { Message = "Enter lot", Caption = "Lot", RegularExpression = "^l[0-9]+$", RegexOption = System.Text.RegularExpressions.RegexOptions.IgnoreCase };
-        bool refused = false;
+        string message = "Enter the lot number printed on the label of the tray: an L followed by its digits, as the traveller shows it";
+        QTMDialogs dialogs = new QTMDialogs { Message = message, Caption = "Lot", RegularExpression = "^l[0-9]+$", RegexOption = System.Text.RegularExpressions.RegexOptions.IgnoreCase };
+        bool refused = false, fitted = false, refocused = false;
         Answer(form =>
         {
             InputForm input = (InputForm)form;
-            Assert.Equal("Enter lot", input.lblMessage.Text);
+            Button ok = (Button)input.AcceptButton;
+            Assert.Equal(message, input.lblMessage.Text);
             input.txtInput.Text = "bad";
-            input.AcceptButton.PerformClick();
+            ok.Focus();
+            ok.PerformClick();
             refused = input.Visible && input.DialogResult == DialogResult.None;
+            fitted = input.Controls.OfType<Label>().All(l => l.Height >= l.GetPreferredSize(new Size(l.Width, 0)).Height && l.Bottom < ok.Top)
+                && input.txtInput.Top > input.lblMessage.Bottom;
+            refocused = input.ActiveControl == input.txtInput && input.txtInput.SelectedText == "bad";
             input.txtInput.Text = "L42";
             input.AcceptButton.PerformClick();
         });
         Assert.True(dialogs.InputDialog());
         Assert.True(refused);
+        Assert.True(fitted);
+        Assert.True(refocused);
         Assert.Equal("L42", dialogs.UserInput);
 
         Answer(form => { ((InputForm)form).txtInput.Text = "L7"; ((InputForm)form).CancelButton.PerformClick(); });
@@ -144,11 +152,11 @@ public class DialogTests
             bitmap.Save(image);
         MessageBoxWithInput box = new MessageBoxWithInput
         {
-            Message = @"Pick a bin\rthen press Go", OKBtnLabel = "Go", CancelBtnLabel = "Stop", ComboValues = "Bin1;Bin2", ImageFile = image
+            Message = @"Pick a bin\rthen press Go", OKBtnLabel = "Go on with the next bin", CancelBtnLabel = "Stop", ComboValues = "Bin1;Bin2", ImageFile = image
         };
         string[] items = null;
         string message = null, caption = null;
-        bool pictureShown = false;
+        bool pictureShown = false, cancelBesideOK = false;
         SerialNumber.SetCurrentUnit("SN1", 3);
         Answer(form =>
         {
@@ -158,7 +166,9 @@ public class DialogTests
             ComboBox combo = form.Controls.OfType<ComboBox>().Single();
             items = combo.Items.Cast<string>().ToArray();
             combo.Text = "Bin2 scratched";
-            Click(form, "Go");
+            Button[] buttons = form.Controls.OfType<Button>().ToArray();
+            cancelBesideOK = buttons[1].Left > buttons[0].Right;
+            Click(form, "Go on with the next bin");
         });
         try
         {
@@ -169,11 +179,12 @@ public class DialogTests
             SerialNumber.SetCurrentUnit(null, -1);
             File.Delete(image);
         }
-        Assert.Equal("Go", box.Result);
+        Assert.Equal("Go on with the next bin", box.Result);
         Assert.Equal("Bin2 scratched", box.Comments);
         Assert.Equal("Display At 3", caption);
         Assert.Equal("Pick a bin\nthen press Go", message);
         Assert.Equal(new[] { "Bin1", "Bin2" }, items);
         Assert.True(pictureShown);
+        Assert.True(cancelBesideOK);
     }
 }

@@ -2,6 +2,7 @@
 // kernel's current unit, and runs a plan of one step a line:
 //   Class.Test<TAB>Name=Value<TAB>Name=Value ...
 // A Name that is a public property of the class sets it; the others are the test's arguments.
+// What it prints of each step it also writes to the test plan log, the debug window "TPL".
 // Usage: mono PlanRunner.exe PLAN [--serial SN] [--unit N]
 using System;
 using System.Collections.Generic;
@@ -55,7 +56,7 @@ namespace RALNOZA.QTMToolKit.PlanRunner
                     continue;
                 string[] items = line.TrimEnd('\r').Split('\t');
                 string step = items[0].Trim();
-                output.WriteLine(step);
+                Report(output, step);
                 try
                 {
                     int dot = step.LastIndexOf('.');
@@ -98,29 +99,36 @@ namespace RALNOZA.QTMToolKit.PlanRunner
 
                     object result = method.Invoke(instance, arguments);
                     if (method.ReturnType != typeof(void))
-                        output.WriteLine("  returned " + Show(result));
+                        Report(output, "  returned " + Show(result));
                     if (Equals(result, false))
                         passed = false;
                     for (int i = 0; i < parameters.Length; i++)
                         if (parameters[i].IsOut)
-                            output.WriteLine("  " + parameters[i].Name + " = " + Show(arguments[i]));
+                            Report(output, "  " + parameters[i].Name + " = " + Show(arguments[i]));
                     foreach (PropertyInfo property in type.GetProperties().Where(p => p.CanRead))
                     {
                         QTMParameterAttribute attribute = property.GetCustomAttribute<QTMParameterAttribute>();
                         if (attribute != null && attribute.IOType == ParameterIOType.Output &&
                             (attribute.TestList == null || attribute.TestList.Split(',').Any(t => t.Trim() == method.Name)))
-                            output.WriteLine("  " + property.Name + " = " + Show(property.GetValue(instance)));
+                            Report(output, "  " + property.Name + " = " + Show(property.GetValue(instance)));
                     }
                 }
                 catch (Exception ex)
                 {
                     if (ex is TargetInvocationException && ex.InnerException != null)
                         ex = ex.InnerException;
-                    output.WriteLine("  FAILED: " + ex.GetType().Name + ": " + ex.Message);
+                    Report(output, "  FAILED: " + ex.GetType().Name + ": " + ex.Message);
                     passed = false;
                 }
             }
             return passed ? 0 : 1;
+        }
+
+        /// <summary>Prints a line of the plan's log and keeps it in the kernel's test plan log, the debug window "TPL".</summary>
+        private static void Report(TextWriter output, string line)
+        {
+            output.WriteLine(line);
+            DebugMessage.Write("TPL", line);
         }
 
         /// <summary>Creates a test class and gives each property the DefaultValue of its [QTMParameter].</summary>

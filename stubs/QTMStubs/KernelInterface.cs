@@ -1,7 +1,8 @@
 // Stand-in for the test executive's kernel interface (RALNOZA.QTMDotNetKernelInterface).
 // The executive is a host program that can't be had; this plain stand-in keeps its state in-process:
-// global variables in one table, debug windows in memory (echoed to the console), the current unit
-// set by the host (the plan runner) and the host's stop/abort flag.
+// global variables in one table, debug windows in memory (echoed to the console, all but the test
+// plan log "TPL" that the host writes and prints itself), the current unit set by the host (the
+// plan runner) and the host's stop/abort flag.
 // Debug files go to DebugMessage.Folder, by default the folder "DebugMessages" under the current
 // directory: Save writes "<window>.txt" there, and Write goes to "QTMLog.txt" there between
 // StartLogging and EndLogging.
@@ -83,7 +84,9 @@ namespace RALNOZA.QTMDotNetKernelInterface
                 string line = DateTime.Now.ToString("HH:mm:ss.fff") + " " + text + Environment.NewLine;
                 windows.TryGetValue(window, out string old);
                 windows[window] = old + line;
-                Console.Write("[" + window + "] " + line);
+                // The host prints the test plan log, "TPL", itself.
+                if (window != "TPL")
+                    Console.Write("[" + window + "] " + line);
                 if (logFile != null)
                     File.AppendAllText(logFile, "[" + window + "] " + line);
             }

@@ -233,6 +233,7 @@ namespace RALNOZA.QTMToolKit
             // the operator's final choice.
             Comments = objMsgBox.Comments;
             result = objMsgBox.result;
+            objMsgBox.Dispose();
             // The step always returns true whichever button was pressed; callers must inspect
             // Result to tell OK from Cancel.
             return true;

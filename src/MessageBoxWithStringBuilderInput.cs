@@ -151,6 +151,7 @@ namespace RALNOZA.QTMToolKit
             if (player != null)
             {
                 player.Stop();
+                player.Dispose();
             }
             return true;
         }

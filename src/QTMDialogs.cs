@@ -84,10 +84,12 @@ namespace RALNOZA.QTMToolKit
             if (DialogResult.OK == inputForm.ShowDialog())
             {
                 userInput = inputForm.txtInput.Text;
+                inputForm.Dispose();
                 return true;
             }
             else
             {
+                inputForm.Dispose();
                 return false;
             }
         }
@@ -104,6 +106,7 @@ namespace RALNOZA.QTMToolKit
             // value the form holds.
             inputForm.ShowDialog();
             intData = inputForm.IntData;
+            inputForm.Dispose();
             return true;
         }
 
@@ -117,6 +120,7 @@ namespace RALNOZA.QTMToolKit
             
             inputForm.ShowDialog();
             DoubleData = inputForm.DoubleData;
+            inputForm.Dispose();
             return true;
         }
    }

@@ -111,10 +111,9 @@ namespace RALNOZA.QTMToolKit.DLLTools
         public bool UnloadDLL()
         {
             List<string> sendArgs = new List<string>();
-            // Unlike LoadDLL, these are sent untrimmed and without a type, so stray spaces reach
-            // the target.
-            sendArgs.Add(TargetName);
-            sendArgs.Add(DLLName);
+            // Trimmed like in LoadDLL, so the target finds the names it loaded; no type is sent.
+            sendArgs.Add(TargetName.Trim());
+            sendArgs.Add(DLLName.Trim());
             TargetMessageEventsArg args = new TargetMessageEventsArg((TargetMessages.UnloadDLL), sendArgs);
             bool result = TargetHelper.OnTargetMessage(this, args);
             if (result == false)

@@ -41,15 +41,19 @@ namespace RALNOZA.QTMToolKit.Network
                 throw new Exception("Socket connection already exists. Call SetCurrentSocket to use the specified socket.");
             }
             string hostName = Dns.GetHostName();
-            IPAddress[] localIPList = Dns.GetHostAddresses(hostName);
+            IPAddress remoteAddress = IPAddress.Parse(remoteHostAddress);
+            IPAddress[] localIPList = Array.FindAll(Dns.GetHostAddresses(hostName), ip => ip.AddressFamily == remoteAddress.AddressFamily);
             if (localIPList.Length <= 0) { throw new Exception("No local IP address found"); }
 
-            // Binds to the first address returned for the host name, which may not be the
-            // interface that reaches the remote host.
+            // Binds to the first address of the remote address's family returned for the host
+            // name, which may not be the interface that reaches the remote host.
             IPEndPoint localEndpoint = new IPEndPoint(localIPList[0], localPortNumber);
-            currentTcpClient = new TcpClient(localEndpoint);
-            IPAddress remoteAddress = IPAddress.Parse(remoteHostAddress);
-            currentTcpClient.Connect(remoteAddress, remotePortNumber);
+            // A client that cannot connect is closed, so its local port is freed and the current
+            // socket stays as it was.
+            TcpClient tcpClient = new TcpClient(localEndpoint);
+            try { tcpClient.Connect(remoteAddress, remotePortNumber); }
+            catch { tcpClient.Close(); throw; }
+            currentTcpClient = tcpClient;
             currentStream = currentTcpClient.GetStream();
             currentSocketKey = socketKey;
             tcpClientDictionary[socketKey] = currentTcpClient;

@@ -154,11 +154,12 @@ namespace RALNOZA.QTMToolKit.Tools
         	if (dataTable == null)
         		return false;
         	
+        	StreamWriter writer = null;
         	try
         	{
         		DebugMessage.Write("CreateCSVFile", " Column count " + dataTable.Columns.Count);
 
-	        	StreamWriter writer = File.CreateText(csvFileName);
+	        	writer = File.CreateText(csvFileName);
 	        	
                 // A table with zero columns makes lastColNum - 1 negative, so the indexer throws
                 // and the step returns false.
@@ -179,29 +180,29 @@ namespace RALNOZA.QTMToolKit.Tools
                     for(k=0; k < lastColNum - 1; k++)
                     {
                         str = row[k].ToString();
-                        // Only values containing a comma are wrapped in quotes; embedded quotes
-                        // are written as they are.
-                        if(str.Contains(","))
+                        // Values containing a comma or a quote are wrapped in quotes, with each
+                        // embedded quote doubled.
+                        if(str.Contains(",") || str.Contains("\""))
                         {
-                            str = @"""" + str + @"""";
+                            str = @"""" + str.Replace("\"", "\"\"") + @"""";
                         }
                         writer.Write(str + ",");
                     }
                     str = row[lastColNum-1].ToString();
-                    if(str.Contains(","))
+                    if(str.Contains(",") || str.Contains("\""))
                     {
-                        str = @"""" + str + @"""";
+                        str = @"""" + str.Replace("\"", "\"\"") + @"""";
                     }
                     writer.Write(str + "\r\n");
 	            }
 	            
 	            writer.Flush();
-	            // The writer is closed only on success; on an exception it is left to the
-	            // finalizer.
 	            writer.Close();
         	}
         	catch(Exception ex)
         	{
+        		if (writer != null)
+        			writer.Close();
         		DebugMessage.Write("CreateCSVFile", ex.Message);
         		return false;
         	}
@@ -431,19 +432,20 @@ namespace RALNOZA.QTMToolKit.Tools
         [QTMTest(CanAddToTestPlan=true)]
         public string[] SplitCSVWithQuotes(string rowData)
         {
-            // Each field is either a double-quoted run, a single-quoted run, or text up to the
-            // next comma; quotes may not span lines.
+            // Each field starts the line or follows a comma and is either a double-quoted run, in
+            // which a doubled quote stands for one, a single-quoted run, or text up to the next
+            // comma; quotes may not span lines.
             Regex CSVParser =
-        		new Regex ("\"[^\"\\r\\n]*\"|'[^'\\r\\n]*'|[^,\\r\\n]*");
+        		new Regex ("(?<=^|,)(\"(?<quoted>([^\"\\r\\n]|\"\")*)\"|'[^'\\r\\n]*'|[^,\\r\\n]*)");
 		    Match m = CSVParser.Match(rowData);
 		    ArrayList list = new ArrayList();
 		    string charsToTrim = "'\"";
 		    while (m.Success) 
 		    {
-		    	// Empty matches are dropped, so an empty field like the middle of "a,,b"
-		    	// disappears and later columns shift left by one: that row splits to two fields,
-		    	// "a" and "b".
-		    	if (m.Value != String.Empty)
+		    	// An empty field like the middle of "a,,b" stays, so later columns keep their index.
+		    	if (m.Groups["quoted"].Success)
+		    		list.Add( m.Groups["quoted"].Value.Replace("\"\"", "\"") );
+		    	else
 		        	list.Add( m.Value.Trim(charsToTrim.ToCharArray()) );
 		        m = m.NextMatch();	
 		    }

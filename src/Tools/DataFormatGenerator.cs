@@ -317,17 +317,16 @@ namespace RALNOZA.QTMToolKit.Tools
                     // Write the column names
                     for (int columnIndex = 0; columnIndex < qsprData.Columns.Count; columnIndex++)
                     {
-                        // Every header ends with a trailing comma, so the header has one field
-                        // more than each data row.
-                        writer.Write(qsprData.Columns[columnIndex].ColumnName + ",");
+                        // Separated and quoted like the data cells, so the header has as many fields
+                        // as each data row.
+                        writer.Write((columnIndex > 0 ? "," : "") + GetCsvFormattedString(qsprData.Columns[columnIndex].ColumnName));
                     }
 
                     writer.WriteLine();
                     // Write the row contents
                     for (int rowIndex = 0; rowIndex < qsprData.Rows.Count; rowIndex++)
                     {
-                        // Data cells are quoted as needed, but column names are written as they
-                        // are.
+                        // Data cells are quoted as needed, like the column names.
                         writer.WriteLine(JoinDataWithDelimiter(qsprData.Rows[rowIndex].ItemArray, ","));
                     }
                 }

@@ -17,7 +17,7 @@ namespace RALNOZA.QTMToolKit.Tools
         /// <summary>
         /// Table of active mutexes
         /// </summary>
-        private static volatile Hashtable activeMutexList = new Hashtable();
+        private static volatile Hashtable activeMutexList = Hashtable.Synchronized(new Hashtable());
 
         /// <summary>
         /// Returns true once the worker reports the mutex acquired, false on wait timeout or
@@ -43,11 +43,17 @@ namespace RALNOZA.QTMToolKit.Tools
                 return true;
             }
 
+            // Registered here, before the worker is queued, so the caller holds the entry even when
+            // the worker acquires, releases and removes it between two polls, and an error in
+            // opening the mutex reaches the caller.
+            GlobalMutexInfo mutexInfo;
+            CreateNamedMutex(mutexName, out mutexInfo);
+
             // Queue the taks of acquiring the mutex
             ThreadPool.QueueUserWorkItem(new WaitCallback(LockMutex), paramArray);
 
             // Wait for up to waitTime for a successful acquisition
-            return WaitForLock(mutexName);
+            return WaitForLock(mutexName, mutexInfo);
         }
 
         /// <summary>
@@ -84,7 +90,7 @@ namespace RALNOZA.QTMToolKit.Tools
 
                 // Look if there already is a mutex with this name
                 GlobalMutexInfo mutexInfo;
-                // Registers the entry before waiting so WaitForLock can find it by name.
+                // The caller has registered the entry already, so this gives null unless it is gone.
                 CreateNamedMutex(mutexName, out mutexInfo);
 
                 DateTime startTime = DateTime.Now;
@@ -170,6 +176,7 @@ namespace RALNOZA.QTMToolKit.Tools
                     catch (Exception)
                     {
                     }
+                    ((GlobalMutexInfo)activeMutexList[mutexName]).mutex.Close();
                     // Removing the entry lets a later LockMutex call start a fresh acquisition.
                     activeMutexList.Remove(mutexName);
                 }
@@ -223,12 +230,13 @@ namespace RALNOZA.QTMToolKit.Tools
         }
 
         /// <summary>
-        /// Blocks the caller until the worker registers the name and then either acquires it or
-        /// flags a timeout; a timed-out entry is removed here, since the worker leaves it behind.
+        /// Blocks the caller until the worker either acquires the entry or flags a timeout; a
+        /// timed-out entry is removed here, since the worker leaves it behind. Without an entry of
+        /// its own the caller waits on the one listed under the name.
         /// </summary>
-        private static bool WaitForLock(string mutexName)
+        private static bool WaitForLock(string mutexName, GlobalMutexInfo mutexInfo)
         {
-            while (!activeMutexList.ContainsKey(mutexName))
+            while (mutexInfo == null && (mutexInfo = (GlobalMutexInfo)activeMutexList[mutexName]) == null)
             {
                 // Only this first wait checks stop/abort; once the entry exists, the outcome
                 // depends on the worker.
@@ -238,11 +246,13 @@ namespace RALNOZA.QTMToolKit.Tools
             }
 
 
-            while (!((GlobalMutexInfo)activeMutexList[mutexName]).mutexAcquired)
+            // Polls the entry itself, which the worker may already have taken out of the table.
+            while (!mutexInfo.mutexAcquired)
             {
-                if (((GlobalMutexInfo)activeMutexList[mutexName]).timedOut)
+                if (mutexInfo.timedOut)
                 {
                     activeMutexList.Remove(mutexName);
+                    mutexInfo.mutex.Close();
                     return false;
                 }
                 Thread.Sleep(100);

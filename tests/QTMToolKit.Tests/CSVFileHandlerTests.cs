@@ -11,7 +11,7 @@ public class CSVFileHandlerTests : IDisposable
 
     public CSVFileHandlerTests()
     {
-        File.WriteAllText(file, "Name,Value,Note\nA,1,\"x,y\"\nB,2,plain\n");
+        File.WriteAllText(file, "Name,Value,Note\nA,1,\"x,y\"\nB,,plain\n");
         csv.CSVFileName = file;
     }
 
@@ -33,7 +33,7 @@ public class CSVFileHandlerTests : IDisposable
         Assert.Equal("A", data);
         Assert.True(more);
         Assert.True(csv.GetNextRowData(1, 5, true, out data, out more));
-        Assert.Equal("2,plain", data);
+        Assert.Equal(",plain", data);
         Assert.False(more);
 
         Assert.True(csv.GetNextRowData(0, 1, true, out data, out more));
@@ -54,10 +54,10 @@ public class CSVFileHandlerTests : IDisposable
         Assert.True(csv.GetCellValueUsingColumnName("Note", 1, out string cell));
         Assert.Equal("x,y", cell);
         Assert.True(csv.GetCellValue(1, 2, out cell));
-        Assert.Equal("2", cell);
+        Assert.Equal("", cell);
         Assert.True(csv.GetCellValueFromKey("Name", "B", "Note", out cell));
         Assert.Equal("plain", cell);
-        Assert.Equal(new[] { "a", "b,c", "d", "e" }, csv.SplitCSVWithQuotes("a,\"b,c\",'d',,e"));
+        Assert.Equal(new[] { "a", "b,c", "d", "", "e" }, csv.SplitCSVWithQuotes("a,\"b,c\",'d',,e"));
     }
 
     [Fact]
@@ -83,10 +83,13 @@ public class CSVFileHandlerTests : IDisposable
         table.Columns.Add("Value");
         table.Rows.Add("A", "1,5");
         table.Rows.Add("B", "2");
+        table.Rows.Add("C", "say \"hi\"");
         Assert.True(csv.CreateACSVFile(table, file, true));
-        Assert.Equal("Name,Value\r\nA,\"1,5\"\r\nB,2\r\n", File.ReadAllText(file));
+        Assert.Equal("Name,Value\r\nA,\"1,5\"\r\nB,2\r\nC,\"say \"\"hi\"\"\"\r\n", File.ReadAllText(file));
+        Assert.True(csv.GetCellValue(1, 3, out string cell));
+        Assert.Equal("say \"hi\"", cell);
         Assert.True(csv.CreateACSVFile(table, file, false));
-        Assert.Equal("A,\"1,5\"\r\nB,2\r\n", File.ReadAllText(file));
+        Assert.Equal("A,\"1,5\"\r\nB,2\r\nC,\"say \"\"hi\"\"\"\r\n", File.ReadAllText(file));
         Assert.False(csv.CreateACSVFile(null, file, true));
 
         File.WriteAllText(file, "A,1");
@@ -94,7 +97,7 @@ public class CSVFileHandlerTests : IDisposable
         Assert.True(csv.AppendCsvRow("C,3", file));
         Assert.Equal("A,1" + Environment.NewLine + "B,2" + Environment.NewLine + "C,3" + Environment.NewLine, File.ReadAllText(file));
         Assert.False(csv.AppendCsvRow("D,4", file + ".missing"));
-        // A table without columns fails; the writer is left open, so it gets a file of its own.
+        // A table without columns fails.
         Assert.False(csv.CreateACSVFile(new DataTable(), file + ".empty", true));
     }
 }

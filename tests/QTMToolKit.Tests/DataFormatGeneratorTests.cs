@@ -45,7 +45,7 @@ public class DataFormatGeneratorTests : IDisposable
 
         Assert.True(generator.GenerateSUITEDataInCSVFormat(folder, csvFolder, loops, "SN100", true, out string error), error);
         string[] lines = File.ReadAllLines(Path.Combine(csvFolder, "SN100_new_P.csv"));
-        Assert.Equal("UUT_SN,TestName,ParameterName,LowerLimit,NumValue,UpperLimit,CharValue,UOM,TestResult,StartTime,StopTime,Temperature,Voltage,", lines[0]);
+        Assert.Equal("UUT_SN,TestName,ParameterName,LowerLimit,NumValue,UpperLimit,CharValue,UOM,TestResult,StartTime,StopTime,Temperature,Voltage", lines[0]);
         Assert.Equal("SN100,Power,Idd,1,5.5,10,,mA,Passed,2026-12-14T09:30:00,2026-12-14T09:30:00,85,3.3", lines[1]);
         Assert.Equal("SN100,Power,Mode,,,,\"Fast, quiet\",,Passed,2026-12-14T09:30:00,2026-12-14T09:30:00,85,3.3", lines[2]);
         Assert.Equal("SN100,Power,Ripple[1],0,2.5,5,,mV,Passed,2026-12-14T09:30:00,2026-12-14T09:30:00,85,3.3", lines[4]);

@@ -65,8 +65,7 @@ public class DatabaseTests : IClassFixture<ResultsDatabase>
     private GetParamValueFromDB Query(string serialId, string testName)
     {
         GetParamValueFromDB query = new GetParamValueFromDB { Server = database.Server, Database = "QTMDB", TesterID = "T1", ParamName = "Idd", TestName = testName };
-        if (serialId != null)
-            query.SerialID = serialId;
+        query.SerialID = serialId;
         return query;
     }
 

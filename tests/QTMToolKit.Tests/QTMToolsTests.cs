@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using RALNOZA.QTMDotNetKernelInterface;
 using RALNOZA.QTMToolKit.Tools;
 using Xunit;
@@ -139,5 +140,23 @@ public class QTMToolsTests : IDisposable
         Thread.Sleep(300);
         Assert.True(tools.LockMutex(name, 1000, -1, false));
         tools.UnlockMutex(name);
+
+        // A lock held for no time, a blank name and a stop/abort each come back, and leave no entry behind.
+        string brief = name + "_brief";
+        Assert.True(LocksWithin(brief, 0));
+        Assert.True(LocksWithin(brief, 0));
+        Assert.False(LocksWithin("", 0));
+        QTMInfo.CheckForAnyStopAbortMsg = true;
+        Assert.False(LocksWithin(brief, -1));
+        Thread.Sleep(300);
+        QTMInfo.CheckForAnyStopAbortMsg = false;
+        Assert.True(LocksWithin(brief, 200));
+    }
+
+    private bool LocksWithin(string name, int lockTimeOut)
+    {
+        Task<bool> locking = Task.Factory.StartNew(() => tools.LockMutex(name, 1000, lockTimeOut, false), TaskCreationOptions.LongRunning);
+        Assert.True(locking.Wait(5000), "LockMutex did not come back");
+        return locking.Result;
     }
 }

@@ -181,7 +181,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
                 connectionString = "workstation id=" + Server + ";packet size=4096;user id=QDMAppUser;data source=" + Server + ";persist security info=True;initial catalog=" + Database + ";password=<password>";
 
                 //Start: Check for input input packaged serial ID and get from debugm message otherwise
-                if (serialID == "")
+                if (string.IsNullOrEmpty(serialID))
                 {
                     // The current unit's serial number is looked up; the step fails only when
                     // the host has none.

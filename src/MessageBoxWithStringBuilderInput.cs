@@ -166,14 +166,14 @@ namespace RALNOZA.QTMToolKit
             // '>' with no '<' before it, as in "a>b", also gets looked up as a name.
             if (message.Contains("<"))
             {
-                msgs = message.Split(('<'));
+                msgs = message.Split('<');
                 string GVValue = "";
 
                 foreach (string msg in msgs)
                 {
                     if (msg.Contains(">"))
                     {
-                        string[] GVMsg = msg.Split(('>'));
+                        string[] GVMsg = msg.Split('>');
                         GlobalVariable.GetGlobalVariable(GVMsg[0], out GVValue);
                         FinalMessage += GVValue;
                         if (GVMsg.GetLength(0) > 1)

@@ -36,7 +36,7 @@ namespace RALNOZA.QTMToolKit
                 ErrorMessage = e.Message;
                 // -1 on failure cannot be told apart from a "less than" result; check the bool
                 // return.
-                intResult = (-1);
+                intResult = -1;
                 return false;
             }
             return true;
@@ -93,13 +93,13 @@ namespace RALNOZA.QTMToolKit
                     
                 else
                 {
-                    intResult = (-1);
+                    intResult = -1;
                 }
             }
             catch (Exception e)
             {
                 ErrorMessage = e.Message;
-                intResult = (-1);
+                intResult = -1;
                 return false;
             }
             return true;
@@ -127,13 +127,13 @@ namespace RALNOZA.QTMToolKit
                 }
                 else
                 {
-                    intResult = (-1);
+                    intResult = -1;
                 }
             }
             catch (Exception e)
             {
                 ErrorMessage = e.Message;
-                intResult = (-1);
+                intResult = -1;
                 return false;
             }
             return true;
@@ -165,7 +165,7 @@ namespace RALNOZA.QTMToolKit
                     }
                     else
                     {
-                        intResult = (-1);
+                        intResult = -1;
                     }
                 }
                 else
@@ -176,14 +176,14 @@ namespace RALNOZA.QTMToolKit
                     }
                     else
                     {
-                        intResult = (-1);
+                        intResult = -1;
                     }
                 }
             }
             catch (Exception e)
             {
                 ErrorMessage = e.Message;
-                intResult = (-1);
+                intResult = -1;
                 return false;
             }
             return true;

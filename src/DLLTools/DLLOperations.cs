@@ -96,11 +96,11 @@ namespace RALNOZA.QTMToolKit.DLLTools
             sendArgs.Add(DLLName.Trim());
             // DLLType is sent as entered, one of the listed constraint values, e.g. "DotNET".
             sendArgs.Add(DLLType);
-            TargetMessageEventsArg args = new TargetMessageEventsArg((TargetMessages.LoadDLL), sendArgs);
+            TargetMessageEventsArg args = new TargetMessageEventsArg(TargetMessages.LoadDLL, sendArgs);
             bool result = TargetHelper.OnTargetMessage(this, args);
             if (result == false)
                 DebugMessage.Write("Temp", "Unable to Load" + DLLName + ". ERROR: " + args.Result.ToString());
-            return (result);
+            return result;
         }
 
         /// <summary>
@@ -114,11 +114,11 @@ namespace RALNOZA.QTMToolKit.DLLTools
             // Trimmed like in LoadDLL, so the target finds the names it loaded; no type is sent.
             sendArgs.Add(TargetName.Trim());
             sendArgs.Add(DLLName.Trim());
-            TargetMessageEventsArg args = new TargetMessageEventsArg((TargetMessages.UnloadDLL), sendArgs);
+            TargetMessageEventsArg args = new TargetMessageEventsArg(TargetMessages.UnloadDLL, sendArgs);
             bool result = TargetHelper.OnTargetMessage(this, args);
             if (result == false)
                 DebugMessage.Write("Temp", "Unable to Unload" + DLLName + ". ERROR: " + args.Result.ToString());
-            return (result);
+            return result;
         }
 
         #endregion

@@ -35,8 +35,8 @@ namespace RALNOZA.QTMToolKit.Tools
             paramArray.Add(releaseOnStop);
 
             // Check if this mutex has already been acquired and has not been released
-            if ((activeMutexList.ContainsKey(mutexName)) &&
-                (((GlobalMutexInfo)activeMutexList[mutexName]).mutexAcquired))
+            if (activeMutexList.ContainsKey(mutexName) &&
+                ((GlobalMutexInfo)activeMutexList[mutexName]).mutexAcquired)
             {
                 // A second lock call on a name already held by this process succeeds at once
                 // without queuing another worker.

@@ -379,7 +379,7 @@ namespace RALNOZA.QTMToolKit.Tools
 
             // The timestamp uses a 12-hour clock ("hh") with no AM/PM, so saves twelve hours apart
             // can get the same name.
-            fileName = addCurrTimeToFileName ? (fileName + "_" + DateTime.Now.ToString("MM_dd_yyyy_hh_mm_ss_fff")) : (fileName);
+            fileName = addCurrTimeToFileName ? fileName + "_" + DateTime.Now.ToString("MM_dd_yyyy_hh_mm_ss_fff") : fileName;
             string tplFilePath = Path.Combine(filePath, fileName);
             // The result of the save is not checked; the step returns true whenever no exception
             // escapes.

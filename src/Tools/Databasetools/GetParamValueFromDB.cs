@@ -38,7 +38,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         /// <summary>
         /// Gets or Sets TesterID Value
         /// </summary>
-        [QTMParameter((ParameterIOType.Input) , TestList = "GetParamValue")]
+        [QTMParameter(ParameterIOType.Input, TestList = "GetParamValue")]
       
          public string TesterID
         {
@@ -55,7 +55,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         /// <summary>
         /// Gets or sets the Parameter Name
         /// </summary>
-        [QTMParameter((ParameterIOType.Input) , TestList = "GetParamValue")]
+        [QTMParameter(ParameterIOType.Input, TestList = "GetParamValue")]
      
          public string ParamName
         {
@@ -72,7 +72,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         /// <summary>
         /// Gets or Sets Database Name
         /// </summary>
-        [QTMParameter((ParameterIOType.Input) , TestList = "GetParamValue")]
+        [QTMParameter(ParameterIOType.Input, TestList = "GetParamValue")]
       
          public string Database
         {
@@ -89,7 +89,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         /// <summary>
         /// Gets or sets the servername
         /// </summary>
-        [QTMParameter((ParameterIOType.Input) , TestList = "GetParamValue")]
+        [QTMParameter(ParameterIOType.Input, TestList = "GetParamValue")]
      
          public string Server
         {
@@ -105,7 +105,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         /// <summary>
         /// Gets or Sets TestName  value..this field is optional..
         /// </summary>
-        [QTMParameter((ParameterIOType.Input), TestList = "GetParamValue")]
+        [QTMParameter(ParameterIOType.Input, TestList = "GetParamValue")]
   
         public string TestName
         {
@@ -135,7 +135,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
         /// <summary>
         /// Gets or Sets the Parameter Value
         /// </summary>
-         [QTMParameter((ParameterIOType.Output) ,TestList="GetParamValue")] 
+         [QTMParameter(ParameterIOType.Output, TestList="GetParamValue")] 
        
          public string ParamValue
         {

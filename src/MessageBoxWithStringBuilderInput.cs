@@ -135,12 +135,12 @@ namespace RALNOZA.QTMToolKit
             {
                 GlobalVariable.SetGlobalVariable("WaitingForApp", "1");
                 GlobalVariable.SetGlobalVariable("AppMSG", FinalMessage);
-                string strData="1";
+                string waitingForApp="1";
                 // No timeout, so this waits until the app answers.
-                while (strData.Equals("1"))
+                while (waitingForApp.Equals("1"))
                 {
                     System.Threading.Thread.Sleep(200);
-                    GlobalVariable.GetGlobalVariable("WaitingForApp", out strData);
+                    GlobalVariable.GetGlobalVariable("WaitingForApp", out waitingForApp);
                 }
                 string resultText = "";
                 GlobalVariable.GetGlobalVariable("AppMSG", out resultText);

@@ -84,7 +84,7 @@ namespace RALNOZA.QTMToolKit.Tools
         	data = "";
         	errorMsg = "";
         	nextRowAvilable = false;
-        	string[] rows;
+        	string[] rowFields;
         	
         	try
         	{
@@ -98,7 +98,7 @@ namespace RALNOZA.QTMToolKit.Tools
         		// callers must check nextRowAvilable or errorMsg to stop.
         		if(csvAllRows.GetLength(0) > currRow)
         		{
-        		    rows = SplitCSVWithQuotes(csvAllRows[currRow]);
+        		    rowFields = SplitCSVWithQuotes(csvAllRows[currRow]);
 
         			// With gotoNextRow false the same line is returned on every call.
         			if(gotoNextRow)
@@ -111,8 +111,8 @@ namespace RALNOZA.QTMToolKit.Tools
         				// Columns are taken from startCol through endCol inclusive, stopping early
         				// when the row has fewer fields; for example startCol 1, endCol 2 over
         				// "a,b,c,d" yields "b,c".
-        				if(rows.Length > colNum)
-        					data = data + rows[colNum++] + ",";
+        				if(rowFields.Length > colNum)
+        					data = data + rowFields[colNum++] + ",";
 	    				else
 	    					break;
         					

@@ -93,13 +93,13 @@ namespace RALNOZA.QTMToolKit.Tools
             // no limit, and each retry adds a stack frame.
             try
             {
-                using (StreamWriter sr = new StreamWriter(TestMappingFilePath, false))
+                using (StreamWriter writer = new StreamWriter(TestMappingFilePath, false))
                 {
                     foreach (KeyValuePair<string, int> keyValue in testCodeMapping)
                     {
                         // Codes are written as four-digit uppercase hex, the same form
                         // GetTestCodeMapping parses back.
-                        sr.WriteLine(keyValue.Key + csvSeperator + keyValue.Value.ToString("X4"));
+                        writer.WriteLine(keyValue.Key + csvSeperator + keyValue.Value.ToString("X4"));
                     }
                 }
             }

@@ -128,10 +128,10 @@ namespace RALNOZA.QTMToolKit.Tools
         {
             // Duration is split into whole check intervals plus a remainder, e.g. 2500 ms with a
             // 1000 ms interval gives two 1000 ms waits and then 500 ms.
-            int temp = Duration / StopAbortCheckInterval;
+            int intervalCount = Duration / StopAbortCheckInterval;
             int rem = Duration % StopAbortCheckInterval;
             
-            for (int i = 0; i < temp; i++)
+            for (int i = 0; i < intervalCount; i++)
             {
                 System.Threading.Thread.Sleep(StopAbortCheckInterval);
                 // The stop/abort flag is polled only between intervals, so a request can take up

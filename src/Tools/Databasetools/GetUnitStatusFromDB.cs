@@ -21,7 +21,6 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
 		[QTMParameter(ArgumentName="UnitStatus", Description="Unit status \n -3:Unknown exception \n -2: Input parameter not in correct format \n 0: Serial Number not found in Database \n 1: Failed \n 2:Passed")]
 		public bool GetUnitStatus(string Server, string Database,string SerialNumber, string TesterID, bool LastVisitOnly, out int UnitStatus)
 		{
-            bool result = true;
             UnitStatusOutputType unitStatus = UnitStatusOutputType.Unknown;
 		    // The output is set first, and the finally block always copies the final status into
 		    // it on every return path.
@@ -70,8 +69,6 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
                                 // any letter case, so one passing visit outweighs any failures.
                                 if (overAllTestResult.ToLower() == "passed")
                                     passed = true;
-                                else
-                                    passed = passed || false;
                             }
                             if (passed)
                                 unitStatus = UnitStatusOutputType.Passed;
@@ -84,7 +81,7 @@ namespace RALNOZA.QTMToolKit.Tools.Databasetools
                         }                        
                     }
                 }
-				return result;
+				return true;
 			}
 			catch(Exception ex)
 			{
